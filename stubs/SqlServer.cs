@@ -81,9 +81,6 @@ internal static class SqlServer
                     while (request.BaseStream.Position < request.BaseStream.Length) ReadParameter(request, values);
                     Execute(statement, values, descriptor, reply);
                     break;
-                default:
-                    Done(reply, 0);
-                    break;
             }
             var length = body.Length + 8;
             stream.Write(new Byte[] { 4, 1, (Byte) (length >> 8), (Byte) length, 0, 0, 1, 0 }, 0, 8);
