@@ -23,7 +23,7 @@ check "the loader stores the file" loader_stores_file
 page() { curl -s -o $tmp/body -w '%{http_code} %{content_type}' "http://127.0.0.1:8080/MediaService.aspx?fileName=$1"; }
 page_sends_file() { [ "$(page IntroToFilestream.wmv)" = "200 video/x-ms-wmv" ] && cmp $tmp/body $tmp/Media/IntroToFilestream.wmv; }
 check "the page sends the loaded file with its content type" page_sends_file
-page_finds_no_row() { [[ "$(page NeverLoaded.wmv)" != 200* ]]; }
+page_finds_no_row() { [[ "$(page NeverLoaded.wmv)" = 404* ]]; }
 check "the page finds no row for a name never loaded" page_finds_no_row
 
 echo "$passed passed, $failed failed"

@@ -27,30 +27,30 @@ namespace FilestreamHttpService
             builder["Data Source"] = "(local)";
             builder["Integrated Security"] = true;
             builder["Initial Catalog"] = "FileStreamWpfHttp";
-            SqlConnection conn = new SqlConnection(builder.ConnectionString);
+            using SqlConnection conn = new SqlConnection(builder.ConnectionString);
             conn.Open();
 
             // Start transaction.
-            SqlTransaction txn = conn.BeginTransaction();
+            using SqlTransaction txn = conn.BeginTransaction();
 
             // Get the media server record by the Name of the file.
             SqlCommand cmd = new SqlCommand(
                 @"SELECT [file].PathName(), [contentType], GET_FILESTREAM_TRANSACTION_CONTEXT() FROM dbo.media WHERE fileName = @fileName;",
                 conn,
                 txn);
-            cmd.Parameters.Add("@fileName", System.Data.SqlDbType.VarChar).Value = fileName;
-            SqlDataReader dataReader = cmd.ExecuteReader(CommandBehavior.SingleRow);
-            dataReader.Read();
+            cmd.Parameters.Add("@fileName", System.Data.SqlDbType.VarChar).Value = (object)fileName ?? DBNull.Value;
+            using SqlDataReader dataReader = cmd.ExecuteReader(CommandBehavior.SingleRow);
+            if (!dataReader.Read()) { Response.StatusCode = 404; return; }
             SqlString fileDataPath = dataReader.GetSqlString(0);
             SqlString contentType = dataReader.GetSqlString(1);
             SqlBinary fileDataTxCtx = dataReader.GetSqlBinary(2);
             dataReader.Close();
 
             // Initialize the FileStream object.
-            SafeFileHandle fileHandle = SqlFilestream.SqlNativeClient.OpenSqlFilestream(fileDataPath.Value, 0, 0, fileDataTxCtx.Value, (uint)fileDataTxCtx.Value.Length, new SqlFilestream.SqlNativeClient.LARGE_INTEGER_SQL(0L));
+            using SafeFileHandle fileHandle = SqlFilestream.SqlNativeClient.OpenSqlFilestream(fileDataPath.Value, 0, 0, fileDataTxCtx.Value, (uint)fileDataTxCtx.Value.Length, new SqlFilestream.SqlNativeClient.LARGE_INTEGER_SQL(0L));
             // The handle is only valid while the transaction that produced the context is open, so
             // the read loop must finish before the commit below.
-            FileStream sqlFileStream = new FileStream(fileHandle, FileAccess.Read);
+            using FileStream sqlFileStream = new FileStream(fileHandle, FileAccess.Read);
             byte[] buffer = new byte[blockSize];
 
             // Disable buffering for better progressive video download performance.
