@@ -1,7 +1,7 @@
 #!/bin/bash
 # Builds both parts and the stand-ins, then tests the loader's and the page's jobs through them.
 cd "$(dirname "$0")"
-dotnet build 001_FilestreamLoader/src && dotnet build 002_FilestreamHttpService/src && mcs -out:stubs/SqlServer.exe stubs/SqlServer.cs &&
+dotnet build FilestreamLoader/src && dotnet build FilestreamHttpService/src && mcs -out:stubs/SqlServer.exe stubs/SqlServer.cs &&
     gcc -shared -fPIC $(pkg-config --cflags mono-2) -o stubs/libsqlncli10.so stubs/sqlncli10.c || exit 1
 
 repo=$PWD tmp=$(mktemp -d)
@@ -13,7 +13,7 @@ check() { if "${@:2}"; then passed=$((passed + 1)); else failed=$((failed + 1));
 # Two full 512 KB blocks and a short one, at ../../../../../Media of the loader's folder.
 mkdir -p $tmp/Media $tmp/1/2/3/4/5
 head -c 1049600 /dev/urandom > $tmp/Media/IntroToFilestream.wmv
-cp 001_FilestreamLoader/src/bin/Debug/net48/* $tmp/1/2/3/4/5
+cp FilestreamLoader/src/bin/Debug/net48/* $tmp/1/2/3/4/5
 loader_stores_file() {
     (cd $tmp/1/2/3/4/5 && MONO_IOMAP=all LD_LIBRARY_PATH=$repo/stubs NTLM_USER_FILE=$repo/stubs/ntlm_user mono FilestreamLoader.exe) &&
         [ $(ls $tmp/filestream | wc -l) = 1 ] && cmp $tmp/filestream/* $tmp/Media/IntroToFilestream.wmv
