@@ -47,7 +47,7 @@ namespace FilestreamHttpService
             dataReader.Close();
 
             // Initialize the FileStream object.
-            using SafeFileHandle fileHandle = SqlFilestream.SqlNativeClient.OpenSqlFilestream(fileDataPath.Value, 0, 0, fileDataTxCtx.Value, (uint)fileDataTxCtx.Value.Length, new SqlFilestream.SqlNativeClient.LARGE_INTEGER_SQL(0L));
+            using SafeFileHandle fileHandle = SqlFilestream.SqlNativeClient.OpenSqlFilestream(fileDataPath.Value, SqlFilestream.SqlNativeClient.DesiredAccess.READ, SqlFilestream.SqlNativeClient.OpenOptions.NONE, fileDataTxCtx.Value, (uint)fileDataTxCtx.Value.Length, new SqlFilestream.SqlNativeClient.LARGE_INTEGER_SQL(0L));
             // The handle is only valid while the transaction that produced the context is open, so
             // the read loop must finish before the commit below.
             using FileStream sqlFileStream = new FileStream(fileHandle, FileAccess.Read);
